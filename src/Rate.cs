@@ -445,7 +445,10 @@ namespace Library
 
 				if (String.Compare(ID,c.ID,true) == 0)
 				{
-					for (int m = c.i_min; m <= c.i_max; m++)
+					// An open-ended column is searched over what is stored.
+					int end = c.i_max;
+					if (end == -1) end = c.i_min + c.data.Count - 1;
+					for (int m = c.i_min; m <= end; m++)
 					{
 						if (d.Equals(c.Get(m)))
 						{
@@ -775,7 +778,7 @@ namespace Library
 				throw new Exception("Library.Rate - Invalid ID");
 			}
 
-			int j = FindColumn(ID);
+			int j = FindColumn(id);
 			if (j == - 1)
 			{
 				throw new Exception("Library.Rate - ID \"" + ID + "\" not found");
@@ -804,7 +807,7 @@ namespace Library
 				throw new Exception("Library.Rate - Invalid ID");
 			}
  
-			int j = FindColumn(ID);
+			int j = FindColumn(id);
 			if (j == - 1)
 			{
 				throw new Exception("Library.Rate - ID \"" + ID + "\" not found");
@@ -825,14 +828,14 @@ namespace Library
 				throw new Exception("Library.Rate - Invalid ID");
 			}
 
-			int j = FindColumn(ID);
+			int j = FindColumn(id);
 			if (j == - 1)
 			{
 				throw new Exception("Library.Rate - ID \"" + ID + "\" not found");
 			}
 			RateColumn c = (RateColumn) columns[j];
 
-			if (Index < c.i_min || Index > c.i_max)
+			if (Index < c.i_min || (Index > c.i_max && c.i_max != -1))
 			{
 				b = false;
 			}
@@ -891,7 +894,7 @@ namespace Library
 			for (int n = columns.Count, i = 0; i < n; i++)
 			{
 				RateColumn c = (RateColumn) columns[i];
-				if (Index >= c.i_min && Index <= c.i_max)
+				if (Index >= c.i_min && (Index <= c.i_max || c.i_max == -1))
 				{
 					object d = null;
 					int k = Index - c.i_min;
