@@ -191,9 +191,9 @@ namespace System.Data.OleDb
 		{
 			get
 			{
+				// Every row of a sheet holds as many cells as its header.
 				object[] cells = (object[]) rows[row];
-				object o = i < cells.Length ? cells[i] : null;
-				return o ?? DBNull.Value;
+				return cells[i] ?? DBNull.Value;
 			}
 		}
 
