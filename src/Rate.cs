@@ -289,7 +289,7 @@ namespace Library
 				object o = c.Get(k);
 				if (o != null)
 				{
-					String data = MyConvert.ToString(o);
+					String data = System.Security.SecurityElement.Escape(MyConvert.ToString(o));
 					text += "\t\t<_" + k.ToString() + " Data=\"" + data + "\"/>\r\n"; 
 				}
 			}
@@ -651,7 +651,7 @@ namespace Library
 		/// <summary>
 		/// Outside the root, only the root start tag counts. Inside, a start tag opens a column, an
 		/// underscore empty tag sets one index, and a stop tag closes the column or, when none is
-		/// open, the root.
+		/// open and it names the root, the root.
 		/// </summary>
 		private void MarkupItem(object user, object item)
 		{
@@ -740,7 +740,7 @@ namespace Library
 					// STOP TAG </Column>
 					// STOP TAG </Rate>
 
-					if (state.c == null)
+					if (state.c == null && String.Compare(((MyXMLTagStop) item).name,state.root,true) == 0)
 					{
 						state.open = false;
 					}
