@@ -532,26 +532,26 @@ namespace Library
 
 					for (n = table.Columns.Count, i = 0; i < n; i++)
 					{
-						string t1 = table.Columns[i].ColumnName;
-						int    t2 = t1.Length;
-						if (t2 > 0)
+						string header = table.Columns[i].ColumnName;
+						int    last   = header.Length;
+						if (last > 0)
 						{
-							t2--;
-							if (t1[0] == '{' && t1[t2] == '}')
+							last--;
+							if (header[0] == '{' && header[last] == '}')
 							{
-								string t11 = t1.Substring(1,t2 - 1);
-								string[] t22 = t11.Split(',');
+								string inner    = header.Substring(1,last - 1);
+								string[] fields = inner.Split(',');
 
-								if (t22.Length == 4)
+								if (fields.Length == 4)
 								{
-									string id = t22[0].Trim();
+									string id = fields[0].Trim();
 									if (id.Length > 0)
 									{
 										try
 										{
-											int skip = MyConvert.ToInt32(t22[1].Trim());
-											int beg  = MyConvert.ToInt32(t22[2].Trim());
-											int end  = MyConvert.ToInt32(t22[3].Trim());
+											int skip = MyConvert.ToInt32(fields[1].Trim());
+											int beg  = MyConvert.ToInt32(fields[2].Trim());
+											int end  = MyConvert.ToInt32(fields[3].Trim());
 
 											if (skip >= 1 && beg >= 0)
 											{
