@@ -471,8 +471,8 @@ namespace Library
 			builder.Provider = "Microsoft.Jet.OLEDB.4.0";
 			builder.DataSource = file;
 			builder["Extended Properties"] = "Excel 8.0";
-			string provider = builder.ConnectionString;
-			OleDbConnection con = new OleDbConnection(provider);
+			string connectionString = builder.ConnectionString;
+			OleDbConnection con = new OleDbConnection(connectionString);
 			con.Open();
 			try
 			{
@@ -499,7 +499,7 @@ namespace Library
 					}
 				}
 
-				GetColumns(provider,sheet);
+				GetColumns(connectionString,sheet);
 			}
 			finally
 			{
@@ -512,11 +512,11 @@ namespace Library
 		/// skip &gt;= 1, min &gt;= 0, and max &gt;= min or -1. Other headers are passed over, and a
 		/// number that fails to convert drops just that header.
 		/// </summary>
-		private void GetColumns(string provider, ArrayList list)
+		private void GetColumns(string connectionString, ArrayList list)
 		{
 			int n;
 			int i; 
-			OleDbConnection con = new OleDbConnection(provider);
+			OleDbConnection con = new OleDbConnection(connectionString);
 			con.Open();
 			try
 			{
