@@ -480,22 +480,22 @@ namespace Library
 				DataTable table = con.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[4] {null, null, null, "TABLE"});
 				ArrayList sheet = new ArrayList();
 
-				int n0 = 0;
-				int n1 = 0;
+				int typeColumn = 0;
+				int nameColumn = 0;
 				for (n = 0; n < table.Columns.Count; n++)
 				{
 					switch (table.Columns[n].ColumnName)
 					{
-						case "TABLE_TYPE" : n0 = n; break;
-						case "TABLE_NAME" : n1 = n; break;
+						case "TABLE_TYPE" : typeColumn = n; break;
+						case "TABLE_NAME" : nameColumn = n; break;
 					}
 				}
 
 				for (n = 0; n < table.Rows.Count; n++)
 				{
-					if (table.Rows[n].ItemArray[n0].ToString() == "TABLE")
+					if (table.Rows[n].ItemArray[typeColumn].ToString() == "TABLE")
 					{
-						sheet.Add(table.Rows[n].ItemArray[n1].ToString());
+						sheet.Add(table.Rows[n].ItemArray[nameColumn].ToString());
 					}
 				}
 
