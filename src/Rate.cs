@@ -202,15 +202,15 @@ namespace Library
 				for (int n = r.columns.Count,i = 0; i < n; i++)
 				{
 					RateColumn c = new RateColumn((RateColumn) r.columns[i]);
-					int id       = FindColumn(c.ID);
-					if (id == -1)
+					int k        = FindColumn(c.ID);
+					if (k == -1)
 					{
 						hash.Add(c.ID.ToUpper(),columns.Count);
 						columns.Add(c);
 					}
 					else
 					{
-						columns[id] = c;
+						columns[k] = c;
 					}
 				}
 			}
@@ -437,7 +437,7 @@ namespace Library
 		/// </summary>
 		public int FindIndex(string ID, object d, int DefIndex)
 		{
-			int id = DefIndex;
+			int index = DefIndex;
 
 			for (int n = columns.Count, i = 0; i < n; i++)
 			{
@@ -452,7 +452,7 @@ namespace Library
 					{
 						if (d.Equals(c.Get(m)))
 						{
-							id = m;
+							index = m;
 							break;
 						}
 					}
@@ -460,7 +460,7 @@ namespace Library
 				}
 			}
 
-			return id;
+			return index;
 		}
 
 		private void DoWorkbook(string file)
