@@ -845,15 +845,13 @@ namespace Library
 
 		public object GetObject(string ID, int Index)
 		{
-			object x = null;
 			int j = FindColumn(ID);
 			if (j == - 1)
 			{
 				throw new Exception("Library.Rate - ID \"" + ID + "\" not found");
 			}
 			RateColumn c = (RateColumn) columns[j];
-			x = c.Get(Index);
-			return x;
+			return c.Get(Index);
 		}
 
 		public void SetObject(string ID, int Index, object d)
