@@ -524,7 +524,7 @@ namespace Library
 				{
 					ArrayList map = new ArrayList();
 
-					string query = "SELECT * FROM `" + (string) list[i0] + "`";
+					string query = "SELECT * FROM `" + list[i0] + "`";
 					OleDbCommand com = new OleDbCommand(query,con);
 					OleDbDataAdapter da = new OleDbDataAdapter(com);
 					DataTable table = new DataTable((string) list[i0]);
